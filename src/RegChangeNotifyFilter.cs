@@ -3,9 +3,6 @@ using System.Management;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using VPNCommon;
-using VPNCommon.Entities;
-using VPNCommon.Interface;
-using VPNCommon.Utilities;
 
 namespace VPNUtils
 {

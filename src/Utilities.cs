@@ -11,7 +11,6 @@ using Windows.Management.Deployment;
 using TunnelClient.Entity.LiteDb;
 using TunnelClient.Entity.LiteDB;
 using TunnelClient.Storage.DBHelper;
-using TunnelClient.Storage;
 using VPNCommon;
 using Enrollment.Entity;
 using System.Text.RegularExpressions;
