@@ -601,7 +601,7 @@ namespace VPNUtils
                     tunnelRegProcess.StartInfo = new ProcessStartInfo()
                     {
                         FileName = "cmd.exe",
-                        Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\VMware Tunnel"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel"" /f",
+                        Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\EvteTo Tunnel"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel"" /f",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
@@ -622,7 +622,7 @@ namespace VPNUtils
                     tunnelConfigRegProcess.StartInfo = new ProcessStartInfo()
                     {
                         FileName = "cmd.exe",
-                        Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\VMware Tunnel\UserProfile"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel\UserProfile"" /f",
+                        Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\EvteTo Tunnel\UserProfile"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel\UserProfile"" /f",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
@@ -648,7 +648,7 @@ namespace VPNUtils
                     tunnelRegProcess.StartInfo = new ProcessStartInfo()
                     {
                         FileName = "cmd.exe",
-                        Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\VMware Tunnel"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel"" /s /f",
+                        Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\EvteTo Tunnel"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel"" /s /f",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
@@ -866,7 +866,7 @@ namespace VPNUtils
         {
             try
             {
-                string registryPath = @"SOFTWARE\Workspace ONE Tunnel\DeviceUdid";
+                string registryPath = @"SOFTWARE\Workspace ONE Tunnel\Tunnel\DeviceUdid";
                 object userProfileUdid = Util.FetchConfigurationFromRegistry(registryPath, "DeviceUDID", null, typeof(string));
                 if (userProfileUdid != null && !string.IsNullOrEmpty(userProfileUdid as string))
                 {
@@ -877,7 +877,7 @@ namespace VPNUtils
                 tunnelRegProcess.StartInfo = new ProcessStartInfo()
                 {
                     FileName = "cmd.exe",
-                    Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\VMware Tunnel\DeviceUdid"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel\DeviceUdid"" /s /f",
+                    Arguments = @"/c reg copy ""HKLM\SOFTWARE\EvteTo, Inc.\EvteTo Tunnel\DeviceUdid"" ""HKLM\SOFTWARE\Workspace ONE Tunnel\Tunnel\DeviceUdid"" /s /f",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     CreateNoWindow = true,
