@@ -116,6 +116,10 @@ public class ConfigurationValidatorTests : TestBase
         try
         {
             Assert.Equal(PROFILE_CONF_STATUS.ConfigurationPresent, ConfigurationValidator.ValidateDeviceConfigurationStatus(false));
+            // With user profiles on, an interactive user's status comes from the user hive, which is empty here.
+            SetDeviceValue("UserProfileEnabled", 1);
+            Assert.Equal(PROFILE_CONF_STATUS.ConfigurationPresent, ConfigurationValidator.ValidateDeviceConfigurationStatus(false));
+            Assert.Equal(PROFILE_CONF_STATUS.TunnelConfigurationEmpty | PROFILE_CONF_STATUS.TrafficRulesNull, ConfigurationValidator.ValidateDeviceConfigurationStatus(true));
         }
         finally
         {
