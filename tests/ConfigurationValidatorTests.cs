@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.Win32;
 using VPNCommon;
 using VPNUtils;
 using Xunit;
