@@ -50,13 +50,21 @@ namespace TunnelClient.Storage.DBHelper
         /// </summary>
         public string GetActiveProfile(bool isUserProfile)
         {
-            return Query(db => LookupConfigurations(db).FindById(ActiveProfileKey(isUserProfile))?.Value);
+            return Query(db => ActiveProfile(db, isUserProfile));
+        }
+
+        private static string ActiveProfile(LiteDatabase db, bool isUserProfile)
+        {
+            return LookupConfigurations(db).FindById(ActiveProfileKey(isUserProfile))?.Value;
         }
 
         public TunnelConfigurationEntity GetActiveTunnelConfigEntityByUserProfile(bool isUserProfile)
         {
-            string profileUuid = GetActiveProfile(isUserProfile);
-            return profileUuid == null ? null : Query(db => TunnelConfigs(db).FindById(profileUuid));
+            return Query(db =>
+            {
+                string profileUuid = ActiveProfile(db, isUserProfile);
+                return profileUuid == null ? null : TunnelConfigs(db).FindById(profileUuid);
+            });
         }
 
         /// <summary>
@@ -89,9 +97,13 @@ namespace TunnelClient.Storage.DBHelper
         /// </summary>
         public Tuple<List<string>, string> GetAllProfileEndpointFriendlyNames()
         {
-            string activeProfile = GetActiveProfile(Util.IsUserLoggedIn());
-            List<ProfileEndpointDetailsEntity> profiles = GetAllProfileEndpointDetails();
-            return Tuple.Create(profiles.Select(p => p.FriendlyName).ToList(), profiles.FirstOrDefault(p => p.ProfileUuid == activeProfile)?.FriendlyName);
+            bool isUserProfile = Util.IsUserLoggedIn();
+            return Query(db =>
+            {
+                string activeProfile = ActiveProfile(db, isUserProfile);
+                List<ProfileEndpointDetailsEntity> profiles = ProfileEndpointDetails(db).FindAll().ToList();
+                return Tuple.Create(profiles.Select(p => p.FriendlyName).ToList(), profiles.FirstOrDefault(p => p.ProfileUuid == activeProfile)?.FriendlyName);
+            });
         }
 
         public SimpleEnrollmentEntityResponseExt GetSimpleEnrollmentEntity()
