@@ -110,13 +110,14 @@ namespace VPNUtils
         {
             PROFILE_CONF_STATUS status = PROFILE_CONF_STATUS.ConfigurationPresent;
             DateTime maxExpiryDate = DateTime.MinValue;
+            ImpersonationHelper impersonationHelper = null;
             try
             {
                 StoreLocation loc = StoreLocation.CurrentUser;
 
                 if (Util.IsUserProfileEnable() && Util.IsInteractiveUserLoggedIn())
                 {
-                    ImpersonationHelper impersonationHelper = new ImpersonationHelper();
+                    impersonationHelper = new ImpersonationHelper();
                     loc = StoreLocation.CurrentUser;
                     impersonationHelper.ImpersonateLoggedInUser();
                 }
@@ -154,6 +155,11 @@ namespace VPNUtils
             catch (Exception ex)
             {
                 Log.LogException(ex, "ValidateServerCertificate");
+                status = PROFILE_CONF_STATUS.NonTransientError;
+            }
+            finally
+            {
+                impersonationHelper?.RevertImpersonation();
             }
             return status;
         }
@@ -205,6 +211,7 @@ namespace VPNUtils
             catch (Exception ex)
             {
                 Log.LogException(ex, "ValidateServerCertificate");
+                status = PROFILE_CONF_STATUS.NonTransientError;
             }
             return status;
         }
