@@ -127,7 +127,7 @@ namespace VPNUtils
         {
             // Local time is used, so dateTime should also be local time for the difference to mean
             // anything.
-            TimeSpan elapsed = new TimeSpan(DateTime.Now.Ticks - dateTime.Ticks);
+            TimeSpan elapsed = new TimeSpan(DateTime.Now.Ticks - dateTime.Ticks).Duration();
             double delta = Math.Abs(elapsed.TotalSeconds);
 
             if (delta < 1 * Second)
@@ -190,7 +190,7 @@ namespace VPNUtils
         /// Table : Win32_Process.CommandLine where Name='tunnelui.exe'
         /// </summary>
         /// <returns>
-        /// On failure - "NoProcessPresent". <br />
+        /// On failure or with no such process - "NoProcessPresent". <br />
         /// if cmdline is empty or has tunnelui.exe - "NoKeyFound". <br />
         /// otherwise - "KeyPresent". <br />
         /// </returns>
@@ -204,8 +204,12 @@ namespace VPNUtils
                 using (var searcher = new ManagementObjectSearcher(wmiQuery))
                 using (ManagementObjectCollection retObjectCollection = searcher.Get())
                 {
+                    if (retObjectCollection.Count == 0)
+                    {
+                        return launchStatus;
+                    }
                     // Only the first tunnelui.exe process WMI returns is inspected. The cast
-                    // yields null when there is no process or when CommandLine is not readable.
+                    // yields null when CommandLine is not readable.
                     commandLineParameters = (string)retObjectCollection.Cast<ManagementObject>().Select(mo => mo["CommandLine"]).FirstOrDefault();
                     Log.DebugLog("GetTunnelUILaunchStatus:: Cmd line params [{0}]", commandLineParameters);
                 }
@@ -226,8 +230,7 @@ namespace VPNUtils
             {
                 Log.LogException(ee, "GetTunnelUILaunchStatus");
             }
-            // Stays "NoProcessPresent" only when the WMI query itself throws. An empty result set
-            // still reaches the test above and yields "NoKeyFound".
+            // Stays "NoProcessPresent" when the WMI query throws or finds no tunnelui.exe process.
             return launchStatus;
         }
 
@@ -691,9 +694,10 @@ namespace VPNUtils
                 p.Start();
                 // The priority can only be set after Start, once a running process exists.
                 p.PriorityClass = ProcessPriorityClass.High;
-                p.WaitForExit();
+                var errorTask = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
-                string error = p.StandardError.ReadToEnd();
+                string error = errorTask.Result;
+                p.WaitForExit();
                 Log.DebugLog("EnableNetworkAdapters Output [{0}]", output);
                 Log.DebugLog("EnableNetworkAdapters Errors [{0}]", error);
             }
@@ -726,8 +730,9 @@ namespace VPNUtils
                 p.PriorityClass = ProcessPriorityClass.High;
                 // Both streams are read to the end before WaitForExit, so the method returns only
                 // after the process has closed its output.
+                var errorTask = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
-                string error = p.StandardError.ReadToEnd();
+                string error = errorTask.Result;
                 p.WaitForExit();
                 if (!string.IsNullOrWhiteSpace(exportPath))
                 {
@@ -783,9 +788,10 @@ namespace VPNUtils
                 var process = new Process { StartInfo = psi };
                 process.Start();
                 process.PriorityClass = ProcessPriorityClass.High;
-                process.WaitForExit();
+                var errorTask = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd();
-                var error = process.StandardError.ReadToEnd();
+                var error = errorTask.Result;
+                process.WaitForExit();
                 Log.DebugLog("AddFirewallScript Output [{0}]", output);
                 Log.DebugLog("AddFirewallScript Errors [{0}]", error);
             }
@@ -1228,9 +1234,11 @@ namespace VPNUtils
             }
             foreach (string registrySubKey in key.GetSubKeyNames())
             {
-                // Subkeys are opened read-only and not disposed here.
-                RegistryKey registryKey = key.OpenSubKey(registrySubKey);
-                GetSubKeyInfo(registryPath, registryKey, sb);
+                // Subkeys are opened read-only.
+                using (RegistryKey registryKey = key.OpenSubKey(registrySubKey))
+                {
+                    GetSubKeyInfo(registryPath, registryKey, sb);
+                }
             }
             sb.Append(key + Environment.NewLine);
             foreach (string valueKeyName in key.GetValueNames())

@@ -52,6 +52,11 @@ namespace System.Management
             this.rows = rows;
         }
 
+        public int Count
+        {
+            get { return rows.Count; }
+        }
+
         public IEnumerator GetEnumerator()
         {
             return rows.GetEnumerator();

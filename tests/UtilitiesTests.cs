@@ -81,7 +81,7 @@ public class UtilitiesTests : TestBase
     [Fact]
     public void TunnelUiLaunchStatusReadsItsCommandLine()
     {
-        Assert.Equal("NoKeyFound", Utilities.GetTunnelUILaunchStatus());
+        Assert.Equal("NoProcessPresent", Utilities.GetTunnelUILaunchStatus());
         File.Copy("/bin/sleep", Path.Combine(WorkDir, "tunnelui.exe"));
         Process ui = Process.Start(new ProcessStartInfo("bash", "-c \"exec -a '/minimized' ./tunnelui.exe 30\"") { UseShellExecute = false });
         try
