@@ -332,7 +332,6 @@ namespace VPNUtils
         {
             custConfig = null;
             object customConfigjson = null;
-            ImpersonationHelper impersonationHelper = new ImpersonationHelper();
             // The default status is ServerCertificateSN_NotPresent. It becomes
             // ConfigurationPresent only when a configuration loads and its ServerCertSN is
             // non-null.

@@ -389,7 +389,6 @@ namespace VPNUtils
             {
                 LiteDbHelper liteDb = LiteDbHelper.Instance;
                 Log.TraceLog("LoadTrafficRulesFromLiteDb started.");
-                Configuration config = Configuration.GetInstance();
                 TunnelConfigurationEntity tunnelEntity = liteDb.GetActiveTunnelConfigEntityByUserProfile(userProfile);
                 if(tunnelEntity == null)
                 {
@@ -478,7 +477,6 @@ namespace VPNUtils
             {
                 LiteDbHelper liteDb = LiteDbHelper.Instance;
                 Log.TraceLog("LoadCustomConfigurationFromLiteDb started.");
-                Configuration config = Configuration.GetInstance();
                 TunnelConfigurationEntity tunnelEntity = liteDb.GetActiveTunnelConfigEntityByUserProfile(userProfile);
                 if (tunnelEntity == null)
                 {
@@ -508,7 +506,6 @@ namespace VPNUtils
             {
                 LiteDbHelper liteDb = LiteDbHelper.Instance;
                 Log.TraceLog("LoadTunnelConfigurationFromLiteDb started.");
-                Configuration config = Configuration.GetInstance();
                 TunnelConfigurationEntity tunnelEntity = liteDb.GetActiveTunnelConfigEntityByUserProfile(userProfile);
                 if (tunnelEntity == null)
                 {
@@ -539,7 +536,6 @@ namespace VPNUtils
             {
                 LiteDbHelper liteDb = LiteDbHelper.Instance;
                 Log.TraceLog("LoadAuthenticationDetailsFromLiteDb started.");
-                Configuration config = Configuration.GetInstance();
                 TunnelConfigurationEntity tunnelEntity = liteDb.GetActiveTunnelConfigEntityByUserProfile(userProfile);
                 if (tunnelEntity == null)
                 {
