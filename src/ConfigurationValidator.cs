@@ -331,7 +331,7 @@ namespace VPNUtils
         public static PROFILE_CONF_STATUS GetCustomConfigServerCertSN(out CustomConfiguration custConfig, bool userProfile)
         {
             custConfig = null;
-            object customConfigjson = null;
+            object customConfigXml = null;
             // The default status is ServerCertificateSN_NotPresent. It becomes
             // ConfigurationPresent only when a configuration loads and its ServerCertSN is
             // non-null.
@@ -357,16 +357,16 @@ namespace VPNUtils
                     XmlSerializer xm = new XmlSerializer(typeof(CustomConfiguration));
                     if (userProfile)
                     {
-                        customConfigjson = Util.FetchConfigurationFromUserProfileRegistry("CustomConfiguration", null, typeof(string[]));
+                        customConfigXml = Util.FetchConfigurationFromUserProfileRegistry("CustomConfiguration", null, typeof(string[]));
                     }
                     else
                     {
-                        customConfigjson = Util.FetchConfigurationFromDeviceProfileRegistry("CustomConfiguration", null, typeof(string[]));
+                        customConfigXml = Util.FetchConfigurationFromDeviceProfileRegistry("CustomConfiguration", null, typeof(string[]));
                     }
                     // A missing registry value is treated as not present and is never parsed.
-                    if (customConfigjson != null)
+                    if (customConfigXml != null)
                     {
-                        using (StringReader sr = new StringReader(customConfigjson is string ? customConfigjson as string : string.Concat(customConfigjson as string[])))
+                        using (StringReader sr = new StringReader(customConfigXml is string ? customConfigXml as string : string.Concat(customConfigXml as string[])))
                         {
                             try
                             {
@@ -413,37 +413,37 @@ namespace VPNUtils
             // The user hive is used only when an interactive user is present and user profiles are
             // enabled. In every other case the device profile and LocalMachine store are used.
             bool useUserHive = bInteractiveUser && VPNCommon.Util.IsUserProfileEnable();
-            PROFILE_CONF_STATUS trScheck = ValidateDeviceTrafficRulesEx(out trs, useUserHive);
-            PROFILE_CONF_STATUS tcScheck = ValidateTunnelConfigurationEx(out tc, useUserHive);
-            if (tcScheck != VPNCommon.PROFILE_CONF_STATUS.ConfigurationPresent)
+            PROFILE_CONF_STATUS trafficRulesStatus = ValidateDeviceTrafficRulesEx(out trs, useUserHive);
+            PROFILE_CONF_STATUS tunnelConfigStatus = ValidateTunnelConfigurationEx(out tc, useUserHive);
+            if (tunnelConfigStatus != VPNCommon.PROFILE_CONF_STATUS.ConfigurationPresent)
             {
                 // Statuses are combined with bitwise OR, so one result can carry several failures.
                 // Returning here reports the tunnel and traffic rule results together.
-                return tcScheck | trScheck;
+                return tunnelConfigStatus | trafficRulesStatus;
             }
             StoreLocation storeLocation = useUserHive ? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
             // The server name is taken from the part of tc.Server before the first colon, so
             // "vpn.example:443" is checked as "vpn.example". This is why a failed tunnel
             // configuration returns early above, before any certificate lookup.
-            var svrcScheck = ValidateServerCertificateNoImpersonate(tc?.Server?.Split(':')[0], storeLocation);
-            if (svrcScheck != VPNCommon.PROFILE_CONF_STATUS.ConfigurationPresent)
+            var serverCertStatus = ValidateServerCertificateNoImpersonate(tc?.Server?.Split(':')[0], storeLocation);
+            if (serverCertStatus != VPNCommon.PROFILE_CONF_STATUS.ConfigurationPresent)
             {
                 // When no root certificate matches the server host name, the name in
                 // CustomConfiguration.ServerCertSN is tried instead. That name is only used when
                 // it is present.
                 if (GetCustomConfigServerCertSN(out custConfig, useUserHive) == VPNCommon.PROFILE_CONF_STATUS.ConfigurationPresent)
                 {
-                    svrcScheck = ValidateServerCertificateNoImpersonate(custConfig.ServerCertSN, storeLocation);
+                    serverCertStatus = ValidateServerCertificateNoImpersonate(custConfig.ServerCertSN, storeLocation);
                 }
             }
             // Client certificates are checked only against the device profile in LocalMachine. For
             // the user hive, the result leaves out any client certificate status.
             if (!useUserHive)
             {
-                PROFILE_CONF_STATUS clientCertScheck = ValidateTunnelClientCertificates(Util.GetDeviceUdid(), false, false, impersonateUser: false);
-                return tcScheck | trScheck | svrcScheck | clientCertScheck;
+                PROFILE_CONF_STATUS clientCertStatus = ValidateTunnelClientCertificates(Util.GetDeviceUdid(), false, false, impersonateUser: false);
+                return tunnelConfigStatus | trafficRulesStatus | serverCertStatus | clientCertStatus;
             }
-            return tcScheck | trScheck | svrcScheck;
+            return tunnelConfigStatus | trafficRulesStatus | serverCertStatus;
         }
 
         /// <summary>
@@ -453,13 +453,13 @@ namespace VPNUtils
         public static PROFILE_CONF_STATUS ValidateTunnelClientCertificates(string deviceUdid, bool bSkipCert, bool bUserProfile, bool impersonateUser)
         {
             //Default to failure case 
-            PROFILE_CONF_STATUS cert_status = VPNCommon.PROFILE_CONF_STATUS.ClientCertificateInvalid;
+            PROFILE_CONF_STATUS certStatus = VPNCommon.PROFILE_CONF_STATUS.ClientCertificateInvalid;
             if (!bSkipCert)
             {
-                cert_status = ValidateVPNCertificatesEx(deviceUdid, bUserProfile, impersonateUser);
+                certStatus = ValidateVPNCertificatesEx(deviceUdid, bUserProfile, impersonateUser);
             }
 
-            return cert_status;
+            return certStatus;
         }
 
         /// <summary>
