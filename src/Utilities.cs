@@ -588,8 +588,8 @@ namespace VPNUtils
                 // when the old user config is absent.
                 if (forceUpdate)
                 {
-                    string revertingTunnelRegistry = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel";
-                    if (Util.FetchConfigurationFromRegistry(revertingTunnelRegistry, "TunnelConfiguration", null, typeof(string[])) == null)
+                    string oldTunnelRegistry = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel";
+                    if (Util.FetchConfigurationFromRegistry(oldTunnelRegistry, "TunnelConfiguration", null, typeof(string[])) == null)
                     {
                         Log.DebugLog("Old Tunnel config Not present. Skipping migration.");
                         return;
@@ -611,8 +611,8 @@ namespace VPNUtils
                     tunnelRegProcess.WaitForExit();
                     string result = tunnelRegProcess.StandardOutput.ReadToEnd();
                     Log.InfoLog("MigrateRegistryInformation done with result {0}", result);
-                    string revertingTunnelUserProfileRegistry = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel\\UserProfile";
-                    if (Util.FetchConfigurationFromRegistry(revertingTunnelUserProfileRegistry, "TunnelConfiguration", null, typeof(string[])) == null)
+                    string oldTunnelUserProfileRegistry = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel\\UserProfile";
+                    if (Util.FetchConfigurationFromRegistry(oldTunnelUserProfileRegistry, "TunnelConfiguration", null, typeof(string[])) == null)
                     {
                         Log.DebugLog("Old User Tunnel config Not present. Skipping migration.");
                         return;
@@ -633,10 +633,10 @@ namespace VPNUtils
                 }
                 else
                 {
-                    string tunnelRegistryPath = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel";
-                    string tunnelConfigRegistryPath = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel\\UserProfile";
-                    object systemProfileTunnelConfig = Util.FetchConfigurationFromRegistry(tunnelRegistryPath, "TunnelConfiguration", null, typeof(string[]));
-                    object userProfileTunnelConfig = Util.FetchConfigurationFromRegistry(tunnelConfigRegistryPath, "TunnelConfiguration", null, typeof(string[]));
+                    string oldTunnelRegistry = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel";
+                    string oldTunnelUserProfileRegistry = "SOFTWARE\\EvteTo, Inc.\\EvteTo Tunnel\\UserProfile";
+                    object systemProfileTunnelConfig = Util.FetchConfigurationFromRegistry(oldTunnelRegistry, "TunnelConfiguration", null, typeof(string[]));
+                    object userProfileTunnelConfig = Util.FetchConfigurationFromRegistry(oldTunnelUserProfileRegistry, "TunnelConfiguration", null, typeof(string[]));
                     // A copy is made when either the device or the user profile has an old config.
                     if (systemProfileTunnelConfig == null && userProfileTunnelConfig == null)
                     {
@@ -760,12 +760,12 @@ namespace VPNUtils
                     Log.DebugLog("Lockdown Firewall rule already present.");
                     return;
                 }
-                byte[] pbBuffer = File.ReadAllBytes(@"C:\Program Files\Renvivan\Workspace ONE Tunnel\Scripts\block_all_traffic_lockdown.ps1");
+                byte[] scriptBytes = File.ReadAllBytes(@"C:\Program Files\Renvivan\Workspace ONE Tunnel\Scripts\block_all_traffic_lockdown.ps1");
                 // The hash is only checked for being non-empty. The script runs whatever its
                 // content.
                 using (var sha1 = SHA1.Create())
                 {
-                    var hashString = Util.ByteArrayToHexString(sha1.ComputeHash(pbBuffer));
+                    var hashString = Util.ByteArrayToHexString(sha1.ComputeHash(scriptBytes));
                     if (string.IsNullOrEmpty(hashString))
                     {
                         Log.DebugLog("Hash of the BLOCK_ALL_TRAFFIC_LOCKDOWN_SCRIPT script is empty.");
@@ -1040,34 +1040,33 @@ namespace VPNUtils
         {
             try
             {
-                DirectoryInfo v_di = new DirectoryInfo(dir);
-                if (!v_di.Exists)
+                DirectoryInfo directoryInfo = new DirectoryInfo(dir);
+                if (!directoryInfo.Exists)
                 {
                     Log.InfoLog("DeleteAllFilesAndDirectories::Directory does not exist or could not be found: {0}", dir);
                     return;
                 }
                 // The first pass empties each child folder. The second pass then removes those
                 // now-empty folders along with the top-level files.
-                foreach (string directory in Directory.GetDirectories(dir).ToArray())
+                foreach (string directory in Directory.GetDirectories(dir))
                 {
-                    DirectoryInfo data_di = new DirectoryInfo(directory);
-                    foreach (FileInfo file in data_di.GetFiles())
+                    DirectoryInfo childDirectoryInfo = new DirectoryInfo(directory);
+                    foreach (FileInfo file in childDirectoryInfo.GetFiles())
                     {
                         file.Delete();
                     }
 
-                    foreach (DirectoryInfo subDirectory in data_di.GetDirectories())
+                    foreach (DirectoryInfo subDirectory in childDirectoryInfo.GetDirectories())
                     {
                         subDirectory.Delete(true);
                     }
                 }
-                DirectoryInfo v_di1 = new DirectoryInfo(dir);
-                foreach (FileInfo file in v_di1.GetFiles())
+                foreach (FileInfo file in directoryInfo.GetFiles())
                 {
                     file.Delete();
                 }
 
-                foreach (DirectoryInfo subDirectory in v_di1.GetDirectories())
+                foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories())
                 {
                     subDirectory.Delete(true);
                 }
