@@ -336,8 +336,8 @@ namespace VPNUtils
         {
             try
             {
-                var json_config_file_path = @"C:\ProgramData\Workspace ONE Tunnel\TunnelService";
-                var debugfile_path = @"C:\ProgramData\Workspace ONE Tunnel\TunnelUI";
+                var jsonConfigFolderPath = @"C:\ProgramData\Workspace ONE Tunnel\TunnelService";
+                var debugFileFolderPath = @"C:\ProgramData\Workspace ONE Tunnel\TunnelUI";
                 // The database dump is written first so that the .txt sweep below picks it up into
                 // the zip. If the dump fails, the rest of the collection still runs.
                 try
@@ -360,13 +360,13 @@ namespace VPNUtils
                     File.Copy(file, file.Replace(@"C:\ProgramData\Workspace ONE Tunnel", sourcepath), true);
                 }
                 
-                foreach (var file in Directory.EnumerateFiles(json_config_file_path, "*.*"))
+                foreach (var file in Directory.EnumerateFiles(jsonConfigFolderPath, "*.*"))
                 {
-                    File.Copy(file, file.Replace(json_config_file_path, sourcepath), true);
+                    File.Copy(file, file.Replace(jsonConfigFolderPath, sourcepath), true);
                 }
-                foreach (var file in Directory.EnumerateFiles(debugfile_path, "*.*"))
+                foreach (var file in Directory.EnumerateFiles(debugFileFolderPath, "*.*"))
                 {
-                    File.Copy(file, file.Replace(debugfile_path, sourcepath), true);
+                    File.Copy(file, file.Replace(debugFileFolderPath, sourcepath), true);
                 }
                 // CreateFromDirectory throws if exportPath already exists or lies inside
                 // sourcepath. Either case lands in the catch, and the method still returns true.
