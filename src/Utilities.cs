@@ -120,7 +120,7 @@ namespace VPNUtils
         }
 
         /// <summary>
-        /// Turns a timestamp into a coarse relative label. Math.Abs below means a future time falls
+        /// Turns a timestamp into a coarse relative label. Duration() below means a future time falls
         /// into the same bucket as a past time at the same distance.
         /// </summary>
         public static string ToRelativeDatetime(DateTime dateTime)
@@ -128,7 +128,7 @@ namespace VPNUtils
             // Local time is used, so dateTime should also be local time for the difference to mean
             // anything.
             TimeSpan elapsed = new TimeSpan(DateTime.Now.Ticks - dateTime.Ticks).Duration();
-            double delta = Math.Abs(elapsed.TotalSeconds);
+            double delta = elapsed.TotalSeconds;
 
             if (delta < 1 * Second)
             {
